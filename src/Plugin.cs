@@ -19,7 +19,7 @@ namespace Television
     [BepInProcess("Lethal Company.exe")]
     public class Plugin : BaseUnityPlugin
     {
-        internal static new ManualLogSource Log { get; private set; } = null!;
+        internal static ManualLogSource Log { get; private set; } = null!;
         static readonly List<Hook> hooks = new();
         static string[] videos = System.Array.Empty<string>();
         static readonly Dictionary<string, double> known = new();
