@@ -206,8 +206,8 @@ namespace Television
         // Moves the channel's clock on to the start of the next video, tells everyone, and restarts playback if the TV is on
         static void SkipAhead(TVScript tv)
         {
-            var lengths = Plugin.lengths == null ? new List<Show>() : Schedule(tv);
-            if (lengths.Count == 0) return;
+            var schedule = lengths == null ? new List<Show>() : Schedule(tv);
+            if (schedule.Count == 0) return;
             if (channel.Value)
             {
                 // The loop stops before the last entry, so the last video takes any remainder and
@@ -215,10 +215,10 @@ namespace Television
                 // video plus 0.05 s. Example: lengths 60, 90 and 30 with the clock at 100 gives
                 // index 1 at 40 s, so the offset grows by 50.05 and the clock lands at 150.05,
                 // just inside the third video. The 0.05 keeps it past the boundary.
-                var now = (NetworkManager.Singleton.ServerTime.Time + offset) % lengths.Sum(s => s.Length);
+                var now = (NetworkManager.Singleton.ServerTime.Time + offset) % schedule.Sum(s => s.Length);
                 int i;
-                for (i = 0; i < lengths.Count - 1 && now >= lengths[i].Length; now -= lengths[i].Length, i++) { }
-                offset += lengths[i].Length - now + 0.05;
+                for (i = 0; i < schedule.Count - 1 && now >= schedule[i].Length; now -= schedule[i].Length, i++) { }
+                offset += schedule[i].Length - now + 0.05;
             }
             // Off the channel, the clock means nothing to clients, so advance tells them to take
             // their own next video instead.
