@@ -244,8 +244,7 @@ namespace Television
                 // Strings are written with two-byte characters and have to be read back the same
                 // way in Received.
                 message.WriteValueSafe(show.Key, false);
-                var length = show.Length;
-                message.WriteValueSafe(length);
+                message.WriteValueSafe(show.Length);
             }
             // Fragmented delivery lets a long schedule span several packets.
             NetworkManager.Singleton.CustomMessagingManager.SendNamedMessage(Message, to, message, NetworkDelivery.ReliableFragmentedSequenced);
