@@ -207,12 +207,8 @@ namespace UnityEngine.Video
         void Update()
         {
             if (!isPlaying || time < length) return;
-            if (isLooping) time = 0;
-            else
-            {
-                Stop();
-                loopPointReached?.Invoke(this);
-            }
+            Stop();
+            loopPointReached?.Invoke(this);
         }
     }
 }
